@@ -1,0 +1,50 @@
+using System.Diagnostics;
+using Xunit;
+
+// Each test copies the built update medium to a fresh folder, starts Setup.exe there under Mono
+// and Xvfb as a user would, and checks what the run left behind.
+public class UpdateRunTests : IDisposable
+{
+  const string Reboot = "ExitWindowsEx: reboot (flags 2)";
+  static readonly string[] Installers = { "Kernel begins", "Kernel ends", "Touchscreen begins", "Touchscreen ends" };
+
+  readonly string dir = Path.Combine(Path.GetTempPath(), "setup-" + Guid.NewGuid().ToString("N"));
+
+  public UpdateRunTests()
+  {
+    string medium = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../medium"));
+    Process.Start("cp", new[] { "-r", medium, dir })!.WaitForExit();
+  }
+
+  public void Dispose() => Directory.Delete(dir, true);
+
+  string File(string name) => Path.Combine(dir, name);
+
+  Process Start(string file, params string[] args) =>
+    Process.Start(new ProcessStartInfo(file, args) { WorkingDirectory = dir, RedirectStandardOutput = true })!;
+
+  string Run(string option = "")
+  {
+    Process run = Start("xvfb-run", "-a", "mono", "Setup.exe", option);
+    Task<string> output = run.StandardOutput.ReadToEndAsync();
+    if (!run.WaitForExit(60000)) run.Kill(true);
+    Assert.Equal(0, run.ExitCode);
+    Assert.Equal(Installers, System.IO.File.ReadAllLines(File("setup.log")));
+    return output.Result;
+  }
+
+  [Fact]
+  public void PlainRunInstallsBothAndReboots()
+  {
+    Assert.Contains(Reboot, Run());
+  }
+
+  [Fact]
+  public void ClosesTouchscreenThenKernelSoftware()
+  {
+    Process touchscreen = Start(File("TPGETouchScreen")), kernel = Start(File("TPGEKernel"));
+    Assert.Contains(Reboot, Run());
+    Assert.True(touchscreen.HasExited && kernel.HasExited);
+    Assert.True(touchscreen.ExitTime < kernel.ExitTime);
+  }
+}
