@@ -321,9 +321,8 @@ namespace Setup
           server.ConnectionContext.Connect();
           for (int i = 0; i < server.Databases.Count; i++)
           {
-            // Contains matches any database whose name includes "TPGE", but only the one named
-            // exactly "TPGE" is then detached.
-            if (server.Databases[i].Name.Contains("TPGE"))
+            // Only the database named exactly "TPGE" is detached.
+            if (server.Databases[i].Name == "TPGE")
             {
               server.DetachDatabase("TPGE", true);
               break;

@@ -6,6 +6,8 @@ using Xunit;
 public class UpdateRunTests : IDisposable
 {
   const string Reboot = "ExitWindowsEx: reboot (flags 2)";
+  const string Data = @"c:\program files\ZALLENIX\TTG7000\TPG_E Database\";
+  const string Attached = @"TPGE|c:\Program Files\ZALLENIX\TTG7000\TPG_E Database\TPGE.MDF|c:\Program Files\ZALLENIX\TTG7000\TPG_E Database\TPGE_LOG.LDF";
   static readonly string[] Installers = { "Kernel begins", "Kernel ends", "Touchscreen begins", "Touchscreen ends" };
 
   readonly string dir = Path.Combine(Path.GetTempPath(), "setup-" + Guid.NewGuid().ToString("N"));
@@ -33,6 +35,13 @@ public class UpdateRunTests : IDisposable
     return output.Result;
   }
 
+  void Seed(params string[] databases)
+  {
+    System.IO.File.WriteAllLines(File("SQLEXPRESS.databases"), databases);
+    System.IO.File.WriteAllText(File(Data + "TPGE.mdf"), "old data");
+    System.IO.File.WriteAllText(File(Data + "TPGE_log.ldf"), "old log");
+  }
+
   [Fact]
   public void PlainRunInstallsBothAndReboots()
   {
@@ -46,5 +55,31 @@ public class UpdateRunTests : IDisposable
     Assert.Contains(Reboot, Run());
     Assert.True(touchscreen.HasExited && kernel.HasExited);
     Assert.True(touchscreen.ExitTime < kernel.ExitTime);
+  }
+
+  [Fact]
+  public void DatabaseAttachesFreshFiles()
+  {
+    Seed(Attached);
+    Assert.Contains(Reboot, Run("Database"));
+    Assert.Equal(new[] { Attached }, System.IO.File.ReadAllLines(File("SQLEXPRESS.databases")));
+    Assert.Equal("", System.IO.File.ReadAllText(File(Data + "TPGE.mdf")) + System.IO.File.ReadAllText(File(Data + "TPGE_log.ldf")));
+  }
+
+  [Fact]
+  public void DemoKeepsTheOldFiles()
+  {
+    Seed(Attached);
+    Assert.Contains(Reboot, Run("Demo"));
+    Assert.Equal(new[] { Attached }, System.IO.File.ReadAllLines(File("SQLEXPRESS.databases")));
+    Assert.Equal("old data", System.IO.File.ReadAllText(File(Data + "TPGE.mdf")));
+  }
+
+  [Fact]
+  public void DemoLeavesOtherDatabasesAlone()
+  {
+    Seed("TPGE_Archive|archive.mdf");
+    Assert.Contains(Reboot, Run("Demo"));
+    Assert.Equal(new[] { "TPGE_Archive|archive.mdf", Attached }, System.IO.File.ReadAllLines(File("SQLEXPRESS.databases")));
   }
 }
