@@ -20,7 +20,7 @@ public class UpdateRunTests : IDisposable
 
   public void Dispose() => Directory.Delete(dir, true);
 
-  string File(string name) => Path.Combine(dir, name);
+  string PathOf(string name) => Path.Combine(dir, name);
 
   Process Start(string file, params string[] args) =>
     Process.Start(new ProcessStartInfo(file, args) { WorkingDirectory = dir, RedirectStandardOutput = true })!;
@@ -31,15 +31,15 @@ public class UpdateRunTests : IDisposable
     Task<string> output = run.StandardOutput.ReadToEndAsync();
     if (!run.WaitForExit(60000)) run.Kill(true);
     Assert.Equal(0, run.ExitCode);
-    Assert.Equal(Installers, System.IO.File.ReadAllLines(File("setup.log")));
+    Assert.Equal(Installers, File.ReadAllLines(PathOf("setup.log")));
     return output.Result;
   }
 
   void Seed(params string[] databases)
   {
-    System.IO.File.WriteAllLines(File("SQLEXPRESS.databases"), databases);
-    System.IO.File.WriteAllText(File(Data + "TPGE.mdf"), "old data");
-    System.IO.File.WriteAllText(File(Data + "TPGE_log.ldf"), "old log");
+    File.WriteAllLines(PathOf("SQLEXPRESS.databases"), databases);
+    File.WriteAllText(PathOf(Data + "TPGE.mdf"), "old data");
+    File.WriteAllText(PathOf(Data + "TPGE_log.ldf"), "old log");
   }
 
   [Fact]
@@ -51,7 +51,7 @@ public class UpdateRunTests : IDisposable
   [Fact]
   public void ClosesTouchscreenThenKernelSoftware()
   {
-    Process touchscreen = Start(File("TPGETouchScreen")), kernel = Start(File("TPGEKernel"));
+    Process touchscreen = Start(PathOf("TPGETouchScreen")), kernel = Start(PathOf("TPGEKernel"));
     Assert.Contains(Reboot, Run());
     Assert.True(touchscreen.HasExited && kernel.HasExited);
     Assert.True(touchscreen.ExitTime < kernel.ExitTime);
@@ -62,8 +62,8 @@ public class UpdateRunTests : IDisposable
   {
     Seed(Attached);
     Assert.Contains(Reboot, Run("Database"));
-    Assert.Equal(new[] { Attached }, System.IO.File.ReadAllLines(File("SQLEXPRESS.databases")));
-    Assert.Equal("", System.IO.File.ReadAllText(File(Data + "TPGE.mdf")) + System.IO.File.ReadAllText(File(Data + "TPGE_log.ldf")));
+    Assert.Equal(new[] { Attached }, File.ReadAllLines(PathOf("SQLEXPRESS.databases")));
+    Assert.Equal("", File.ReadAllText(PathOf(Data + "TPGE.mdf")) + File.ReadAllText(PathOf(Data + "TPGE_log.ldf")));
   }
 
   [Fact]
@@ -71,8 +71,8 @@ public class UpdateRunTests : IDisposable
   {
     Seed(Attached);
     Assert.Contains(Reboot, Run("Demo"));
-    Assert.Equal(new[] { Attached }, System.IO.File.ReadAllLines(File("SQLEXPRESS.databases")));
-    Assert.Equal("old data", System.IO.File.ReadAllText(File(Data + "TPGE.mdf")));
+    Assert.Equal(new[] { Attached }, File.ReadAllLines(PathOf("SQLEXPRESS.databases")));
+    Assert.Equal("old data", File.ReadAllText(PathOf(Data + "TPGE.mdf")));
   }
 
   [Fact]
@@ -80,6 +80,6 @@ public class UpdateRunTests : IDisposable
   {
     Seed("TPGE_Archive|archive.mdf");
     Assert.Contains(Reboot, Run("Demo"));
-    Assert.Equal(new[] { "TPGE_Archive|archive.mdf", Attached }, System.IO.File.ReadAllLines(File("SQLEXPRESS.databases")));
+    Assert.Equal(new[] { "TPGE_Archive|archive.mdf", Attached }, File.ReadAllLines(PathOf("SQLEXPRESS.databases")));
   }
 }
