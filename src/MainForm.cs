@@ -67,6 +67,9 @@ namespace Setup
     [DllImport("user32.dll", ExactSpelling = true, SetLastError = true)]
     internal static extern bool ExitWindowsEx(int flg, int rea);
 
+    [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
+    internal static extern bool CloseHandle(IntPtr h);
+
     /// <summary> 
     /// Clean up any resources being used.
     /// </summary>
@@ -228,6 +231,7 @@ namespace Setup
       LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref tp.Luid);
       // A zero buffer length with null pointers discards the previous privilege state.
       AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+      CloseHandle(htok);
     }
 
     private void StartTimer_Tick(object sender, EventArgs e)
@@ -306,11 +310,11 @@ namespace Setup
       // that option.
       if (Environment.CommandLine.IndexOf("Database") != -1)
       {
-        // The "Database" option detaches TPGE without checking that it exists, so SMO throws here
-        // if the database is not attached; the "Demo" branch checks first.
+        // TPGE is detached only if it is attached, as after a partial update it may not be.
         Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server(Environment.MachineName + @"\SQLEXPRESS");
         server.ConnectionContext.Connect();
-        server.DetachDatabase("TPGE", true);
+        if (server.Databases.Contains("TPGE"))
+          server.DetachDatabase("TPGE", true);
         server.ConnectionContext.Disconnect();
       }
       else
@@ -366,7 +370,8 @@ namespace Setup
     { 
       lblInstallationName.Text = "TTG-7000 TouchScreen Software Setup ...";
       UpdateProgressbar = true;
-      if (Environment.CommandLine.IndexOf("Database") != -1)
+      // If the kernel installer could not be started, the old database files are kept.
+      if (e.Error == null && Environment.CommandLine.IndexOf("Database") != -1)
       {
         // Deleting the old files before the touchscreen installer runs lets it lay down a fresh
         // TPGE.mdf and TPGE_log.ldf, which are attached again after setup.

@@ -45,6 +45,8 @@ int AdjustTokenPrivileges(intptr_t token, int disable_all, TOKEN_PRIVILEGES *sta
   return 1;
 }
 
+int CloseHandle(intptr_t handle) { return handle == PROCESS_TOKEN; }
+
 int ExitWindowsEx(int flags, int reason)
 {
   if (!shutdown_enabled) return 0;

@@ -25,13 +25,13 @@ public class UpdateRunTests : IDisposable
   Process Start(string file, params string[] args) =>
     Process.Start(new ProcessStartInfo(file, args) { WorkingDirectory = dir, RedirectStandardOutput = true })!;
 
-  string Run(string option = "")
+  string Run(string option = "", int missingInstallers = 0)
   {
     Process run = Start("xvfb-run", "-a", "mono", "Setup.exe", option);
     Task<string> output = run.StandardOutput.ReadToEndAsync();
     if (!run.WaitForExit(60000)) run.Kill(true);
     Assert.Equal(0, run.ExitCode);
-    Assert.Equal(Installers, File.ReadAllLines(PathOf("setup.log")));
+    Assert.Equal(Installers.Skip(missingInstallers), File.ReadAllLines(PathOf("setup.log")));
     return output.Result;
   }
 
@@ -64,6 +64,24 @@ public class UpdateRunTests : IDisposable
     Assert.Contains(Reboot, Run("Database"));
     Assert.Equal(new[] { Attached }, File.ReadAllLines(PathOf("SQLEXPRESS.databases")));
     Assert.Equal("", File.ReadAllText(PathOf(Data + "TPGE.mdf")) + File.ReadAllText(PathOf(Data + "TPGE_log.ldf")));
+  }
+
+  [Fact]
+  public void DatabaseAttachesWhenTPGEWasNotAttached()
+  {
+    Seed();
+    Assert.Contains(Reboot, Run("Database"));
+    Assert.Equal(new[] { Attached }, File.ReadAllLines(PathOf("SQLEXPRESS.databases")));
+  }
+
+  [Fact]
+  public void DatabaseKeepsTheOldFilesWithoutKernelInstaller()
+  {
+    Seed(Attached);
+    File.Delete(PathOf("Kernel/Kernel.exe"));
+    Assert.Contains(Reboot, Run("Database", 2));
+    Assert.Equal(new[] { Attached }, File.ReadAllLines(PathOf("SQLEXPRESS.databases")));
+    Assert.Equal("old data", File.ReadAllText(PathOf(Data + "TPGE.mdf")));
   }
 
   [Fact]

@@ -17,6 +17,14 @@ namespace Microsoft.SqlServer.Management.Smo
     public string Name { get; internal set; }
   }
 
+  public class DatabaseCollection : List<Database>
+  {
+    public bool Contains(string name)
+    {
+      return Exists(database => database.Name == name);
+    }
+  }
+
   public class ServerConnection
   {
     internal string InstanceFile;
@@ -39,9 +47,14 @@ namespace Microsoft.SqlServer.Management.Smo
       ConnectionContext.InstanceFile = name.Substring(name.IndexOf('\\') + 1) + ".databases";
     }
 
-    public List<Database> Databases
+    public DatabaseCollection Databases
     {
-      get { return Lines().Select(line => new Database { Name = line.Split('|')[0] }).ToList(); }
+      get
+      {
+        DatabaseCollection databases = new DatabaseCollection();
+        databases.AddRange(Lines().Select(line => new Database { Name = line.Split('|')[0] }));
+        return databases;
+      }
     }
 
     public void DetachDatabase(string name, bool updateStatistics)
