@@ -67,7 +67,7 @@ namespace Microsoft.SqlServer.Management.Smo
 
     public void AttachDatabase(string name, StringCollection files, AttachOptions options)
     {
-      if (Databases.Any(database => database.Name == name))
+      if (Databases.Contains(name))
         throw new InvalidOperationException("Database " + name + " is already attached");
       foreach (string file in files)
         if (!Exists(file)) throw new FileNotFoundException("Database file not found", file);
