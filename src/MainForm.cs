@@ -138,34 +138,34 @@ namespace Setup
       this.bwStartTouchScreenSetup.WorkerReportsProgress = true;
       this.bwStartTouchScreenSetup.DoWork += new System.ComponentModel.DoWorkEventHandler(this.bwStartTouchScreenSetup_DoWork);
       this.bwStartTouchScreenSetup.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.bwStartTouchScreenSetup_RunWorkerCompleted);
-      this.bwStartTouchScreenSetup.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.bwKillTouchScreen_Progress);
+      this.bwStartTouchScreenSetup.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.Worker_ProgressChanged);
       // 
       // bwKillTouchScreen
       // 
       this.bwKillTouchScreen.WorkerReportsProgress = true;
       this.bwKillTouchScreen.DoWork += new System.ComponentModel.DoWorkEventHandler(this.bwKillTouchScreen_DoWork);
       this.bwKillTouchScreen.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.bwKillTouchScreen_Completed);
-      this.bwKillTouchScreen.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.bwKillTouchScreen_Progress);
+      this.bwKillTouchScreen.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.Worker_ProgressChanged);
       // 
       // bwKillKernel
       // 
       this.bwKillKernel.WorkerReportsProgress = true;
       this.bwKillKernel.DoWork += new System.ComponentModel.DoWorkEventHandler(this.bwKillKernel_DoWork);
       this.bwKillKernel.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.bwKillKernel_Completed);
-      this.bwKillKernel.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.bwKillTouchScreen_Progress);
+      this.bwKillKernel.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.Worker_ProgressChanged);
       // 
       // bwStartKernelSetup
       // 
       this.bwStartKernelSetup.WorkerReportsProgress = true;
       this.bwStartKernelSetup.DoWork += new System.ComponentModel.DoWorkEventHandler(this.bwStartKernelSetup_DoWork);
       this.bwStartKernelSetup.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.bwStartKernelSetupCompleted);
-      this.bwStartKernelSetup.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.bwKillTouchScreen_Progress);
+      this.bwStartKernelSetup.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.Worker_ProgressChanged);
       // 
       // bwStartKernelTouchScreenSoftware
       // 
       this.bwStartKernelTouchScreenSoftware.DoWork += new System.ComponentModel.DoWorkEventHandler(this.bwStartKernelTouchScreenSoftware_DoWork);
       this.bwStartKernelTouchScreenSoftware.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.bwStartKernelTouchScreenSoftware_RunWorkerCompleted);
-      this.bwStartKernelTouchScreenSoftware.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.bwKillTouchScreen_Progress);
+      this.bwStartKernelTouchScreenSoftware.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.Worker_ProgressChanged);
       // 
       // panel1
       // 
@@ -180,7 +180,7 @@ namespace Setup
       this.bwWaitReboot.WorkerReportsProgress = true;
       this.bwWaitReboot.DoWork += new System.ComponentModel.DoWorkEventHandler(this.bwWaitReboot_DoWork);
       this.bwWaitReboot.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.bwWaitReboot_RunWorkerCompleted);
-      this.bwWaitReboot.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.bwKillTouchScreen_Progress);
+      this.bwWaitReboot.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.Worker_ProgressChanged);
       // 
       // MainForm
       // 
@@ -266,7 +266,7 @@ namespace Setup
       bwKillTouchScreen.ReportProgress(0);
     }
 
-    void bwKillTouchScreen_Progress(object sender, ProgressChangedEventArgs e)
+    void Worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
     {
       // One handler serves every worker. The shared flag decides whether a report updates the bar
       // or hides it.
