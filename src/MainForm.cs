@@ -311,7 +311,7 @@ namespace Setup
       if (Environment.CommandLine.IndexOf("Database") != -1)
       {
         // TPGE is detached only if it is attached, as after a partial update it may not be.
-        Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server(Environment.MachineName + @"\SQLEXPRESS");
+        Server server = new Server(Environment.MachineName + @"\SQLEXPRESS");
         server.ConnectionContext.Connect();
         if (server.Databases.Contains("TPGE"))
           server.DetachDatabase("TPGE", true);
@@ -321,7 +321,7 @@ namespace Setup
       {
         if (Environment.CommandLine.IndexOf("Demo") != -1)
         {
-          Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server(Environment.MachineName + @"\SQLEXPRESS");
+          Server server = new Server(Environment.MachineName + @"\SQLEXPRESS");
           server.ConnectionContext.Connect();
           for (int i = 0; i < server.Databases.Count; i++)
           {
@@ -411,7 +411,7 @@ namespace Setup
       if ((Environment.CommandLine.IndexOf("Database") != -1) ||
           (Environment.CommandLine.IndexOf("Demo") != -1))
       {
-        Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server(Environment.MachineName + @"\SQLEXPRESS");
+        Server server = new Server(Environment.MachineName + @"\SQLEXPRESS");
         server.ConnectionContext.Connect();
         StringCollection strColl = new StringCollection();
         strColl.Add(@"c:\Program Files\ZALLENIX\TTG7000\TPG_E Database\TPGE.MDF");
